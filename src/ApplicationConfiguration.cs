@@ -1,0 +1,10 @@
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        // Per-monitor DPI awareness keeps forms sharp when moved between screens.
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+    }
+}
