@@ -8,10 +8,12 @@ public class Tests {
     public void MissingBrokenOrNullSettingsGiveDefaults() {
         var path = Path.Combine(Settings.Dir, "settings.json");
         new Settings { Name = "bob", Pending = 3 }.Save();
-        Assert.Equal(("bob", 3), (Settings.Load().Name, Settings.Load().Pending));
+        var s = Settings.Load();
+        Assert.Equal(("bob", 3), (s.Name, s.Pending));
         foreach (var text in new[] { "{kaputt", "null", null }) {
             if (text == null) File.Delete(path); else File.WriteAllText(path, text);
-            Assert.Equal(("", 0, "F8"), (Settings.Load().Name, Settings.Load().Pending, Settings.Load().PlusKey));
+            s = Settings.Load();
+            Assert.Equal(("", 0, "F8"), (s.Name, s.Pending, s.PlusKey));
         }
     }
 
